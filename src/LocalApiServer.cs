@@ -755,7 +755,7 @@ public sealed class LocalApiServer : IDisposable
         if (!filePath.StartsWith(Path.GetFullPath(webRoot), StringComparison.OrdinalIgnoreCase) || !File.Exists(filePath))
             filePath = Path.Combine(webRoot, "index.html");
         context.Response.ContentType = ContentTypeFor(filePath);
-        await using var file = File.OpenRead(filePath);
+        using var file = File.OpenRead(filePath);
         context.Response.ContentLength64 = file.Length;
         await file.CopyToAsync(context.Response.OutputStream);
     }

@@ -41,7 +41,7 @@ internal static class AppDiagnostics
     /// Walks up to four parent levels from the base directory, looking for a runtime folder that
     /// contains dist; otherwise the base directory itself is used.
     /// </summary>
-    private static string FindRuntimeDirectory()
+    internal static string FindRuntimeDirectory()
     {
         var candidates = new[]
         {
