@@ -380,7 +380,7 @@ public sealed partial class NativeSerialService : IDisposable
             {
                 // A missing, unreadable or corrupt file leaves the preferences empty, which only
                 // loses the remembered shortcut.
-                uploadPreferences = JsonSerializer.Deserialize<Dictionary<string, UploadPreference>>(File.ReadAllText(preferenceFile, Encoding.UTF8)) ?? [];
+                uploadPreferences = JsonSerializer.Deserialize<Dictionary<string, UploadPreference>>(File.ReadAllText(preferenceFile, Encoding.UTF8), JsonOptions.Read) ?? [];
             }
         }
         catch
