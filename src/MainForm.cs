@@ -30,7 +30,7 @@ internal sealed class MainForm : Form
         webView.Source = new Uri($"http://127.0.0.1:{port}/");
     }
 
-    private static int FindFreePort()
+    internal static int FindFreePort()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();

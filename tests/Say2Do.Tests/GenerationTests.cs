@@ -1,4 +1,5 @@
 using System.Text.Json.Nodes;
+using MelraBex.WebView2;
 using Xunit;
 
 namespace Say2Do.Tests;
@@ -99,7 +100,7 @@ public class GenerationTests
     {
         TestHost.EnsurePlatform();
         var sharedPlatform = Environment.GetEnvironmentVariable("AI_PROGRAMMING_AUTH_SERVER_URL");
-        var port = TestHost.FreePort().ToString();
+        var port = MainForm.FindFreePort().ToString();
         var platform = TestHost.StartStub("platform_server.py", port);
         Environment.SetEnvironmentVariable("AI_PROGRAMMING_AUTH_SERVER_URL", "http://127.0.0.1:" + port);
         try

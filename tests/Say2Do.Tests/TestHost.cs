@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json.Nodes;
 using MelraBex.WebView2;
@@ -15,15 +14,6 @@ internal static class TestHost
 {
     public static readonly string RepositoryRoot = FindRepositoryRoot();
     private static readonly Lazy<Process> Platform = new(StartPlatform);
-
-    public static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
-    }
 
     public static Process StartStub(string script, params string[] arguments)
     {
@@ -46,7 +36,7 @@ internal static class TestHost
 
     private static Process StartPlatform()
     {
-        var port = FreePort();
+        var port = MainForm.FindFreePort();
         var process = StartStub("platform_server.py", port.ToString());
         Environment.SetEnvironmentVariable("AI_PROGRAMMING_AUTH_SERVER_URL", $"http://127.0.0.1:{port}");
         return process;
@@ -72,7 +62,7 @@ internal sealed class ApiSession : IDisposable
     {
         TestHost.EnsurePlatform();
         Runtime = runtimeDirectory ?? Path.Combine(Path.GetTempPath(), "say2do-" + Guid.NewGuid().ToString("N"));
-        var port = TestHost.FreePort();
+        var port = MainForm.FindFreePort();
         server = new LocalApiServer(Runtime, port, _ => { });
         server.StartAsync().Wait();
         http = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() })
