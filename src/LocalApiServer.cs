@@ -20,8 +20,8 @@ public sealed class LocalApiServer : IDisposable
     /// <summary>
     /// Sessions exist only in memory, so a restart logs every user out.
     /// </summary>
-    private readonly Dictionary<string, SessionRecord> sessions = [];
-    private readonly Dictionary<string, ModelConfig> runtimeModelConfigs = [];
+    private readonly ConcurrentDictionary<string, SessionRecord> sessions = new();
+    private readonly ConcurrentDictionary<string, ModelConfig> runtimeModelConfigs = new();
     private readonly ConcurrentDictionary<string, GenerationJob> generationJobs = new();
     private readonly LocalDataStore store;
     private readonly NativeSerialService serialService;
@@ -689,7 +689,7 @@ public sealed class LocalApiServer : IDisposable
         // background sweep.
         if (session.ExpiresAt < DateTimeOffset.UtcNow)
         {
-            sessions.Remove(sessionId);
+            sessions.TryRemove(sessionId, out _);
             return null;
         }
         return store.GetUser(session.UserId);
@@ -718,8 +718,8 @@ public sealed class LocalApiServer : IDisposable
             // Logging out also drops the model config received at login. A later request from that
             // user falls back to ModelConfig.Default until they log in again.
             if (sessions.TryGetValue(sessionId, out var session))
-                runtimeModelConfigs.Remove(session.UserId);
-            sessions.Remove(sessionId);
+                runtimeModelConfigs.TryRemove(session.UserId, out _);
+            sessions.TryRemove(sessionId, out _);
         }
         // Sending the same cookie with a past expiry tells the browser to delete it.
         context.Response.Cookies.Add(new Cookie(CookieName, "", "/") { Expires = DateTime.Now.AddDays(-1) });

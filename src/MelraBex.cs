@@ -5,6 +5,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Management;
 using System.Collections.Concurrent;
+using System.Runtime.CompilerServices;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 
@@ -34,6 +35,10 @@ internal static class JsonNodeCloneExtensions
     }
 }
 
+/// <summary>
+/// Requests are handled on separate tasks, so every public member holds the store's lock while it
+/// reads or changes the data and writes the file.
+/// </summary>
 internal sealed class LocalDataStore
 {
     private readonly string dataFile;
@@ -45,6 +50,7 @@ internal sealed class LocalDataStore
         data = ReadData();
     }
 
+    [MethodImpl(MethodImplOptions.Synchronized)]
     public JsonObject UpsertExternalUser(RemoteLoginPayload remote)
     {
         var users = data["users"]!.AsArray();
@@ -88,6 +94,7 @@ internal sealed class LocalDataStore
         return PublicUser(user);
     }
 
+    [MethodImpl(MethodImplOptions.Synchronized)]
     public JsonObject MarkPasswordChanged(string userId)
     {
         var user = RequireUser(userId);
@@ -96,6 +103,7 @@ internal sealed class LocalDataStore
         return PublicUser(user);
     }
 
+    [MethodImpl(MethodImplOptions.Synchronized)]
     public JsonObject? GetUser(string userId)
     {
         var user = data["users"]!.AsArray().OfType<JsonObject>()
@@ -103,6 +111,7 @@ internal sealed class LocalDataStore
         return user is null ? null : PublicUser(user);
     }
 
+    [MethodImpl(MethodImplOptions.Synchronized)]
     public JsonArray ListProjects(JsonObject actor)
     {
         var actorId = actor["id"]!.GetValue<string>();
@@ -119,6 +128,7 @@ internal sealed class LocalDataStore
         return result;
     }
 
+    [MethodImpl(MethodImplOptions.Synchronized)]
     public JsonObject? GetProject(JsonObject actor, string projectId)
     {
         var actorId = actor["id"]!.GetValue<string>();
@@ -132,6 +142,7 @@ internal sealed class LocalDataStore
         return project.CloneNode()!.AsObject();
     }
 
+    [MethodImpl(MethodImplOptions.Synchronized)]
     public JsonObject CreateProject(JsonObject actor, JsonObject project)
     {
         // Admins keep whatever ownerId the project carries, which lets them create projects for
@@ -148,6 +159,7 @@ internal sealed class LocalDataStore
         return project.CloneNode()!.AsObject();
     }
 
+    [MethodImpl(MethodImplOptions.Synchronized)]
     public JsonObject UpdateProject(JsonObject actor, JsonObject project)
     {
         var actorId = actor["id"]!.GetValue<string>();
@@ -176,6 +188,7 @@ internal sealed class LocalDataStore
         throw new InvalidOperationException("项目不存在。");
     }
 
+    [MethodImpl(MethodImplOptions.Synchronized)]
     public void DeleteProject(JsonObject actor, string projectId)
     {
         // GetProject already hides deleted projects and projects owned by others, so deleting
@@ -192,6 +205,7 @@ internal sealed class LocalDataStore
         UpdateProject(actor, existing);
     }
 
+    [MethodImpl(MethodImplOptions.Synchronized)]
     public void EnsureStarterProject(JsonObject actor)
     {
         if (actor["role"]?.GetValue<string>() != "student") return;
@@ -218,8 +232,11 @@ internal sealed class LocalDataStore
                 }
             }
         }
-        catch
+        catch (Exception ex)
         {
+            // A file that exists but cannot be read is never replaced by an empty store, so its
+            // users and projects are kept; the start fails instead.
+            throw new InvalidOperationException($"无法读取数据文件 {dataFile}。", ex);
         }
 
         var fallback = new JsonObject

@@ -19,7 +19,7 @@ public sealed partial class NativeSerialService : IDisposable
     private readonly object monitorLock = new();
     private readonly StringBuilder monitorBuffer = new();
     private readonly ConcurrentDictionary<string, SerialUploadJob> uploadJobs = new();
-    private Dictionary<string, UploadPreference> uploadPreferences = [];
+    private ConcurrentDictionary<string, UploadPreference> uploadPreferences = [];
 
     public NativeSerialService(string dataDirectory, Action<string> log)
     {
@@ -380,7 +380,7 @@ public sealed partial class NativeSerialService : IDisposable
             {
                 // A missing, unreadable or corrupt file leaves the preferences empty, which only
                 // loses the remembered shortcut.
-                uploadPreferences = JsonSerializer.Deserialize<Dictionary<string, UploadPreference>>(File.ReadAllText(preferenceFile, Encoding.UTF8), JsonOptions.Read) ?? [];
+                uploadPreferences = JsonSerializer.Deserialize<ConcurrentDictionary<string, UploadPreference>>(File.ReadAllText(preferenceFile, Encoding.UTF8), JsonOptions.Read) ?? [];
             }
         }
         catch

@@ -83,6 +83,19 @@ public class ProjectTests
     }
 
     [Fact]
+    public async Task RequestsHandledAtOnceAreAllServedAndSaved()
+    {
+        using var api = new ApiSession();
+        await api.SignInAsync();
+        var creations = Enumerable.Range(1, 20).Select(index => api.SendAsync("POST", "/api/projects", new JsonObject { ["name"] = $"项目 {index}" }));
+        var signIns = Enumerable.Range(1, 10).Select(_ => api.SendAsync("POST", "/api/auth/login", new JsonObject { ["loginId"] = "student01", ["password"] = "pass1234" }));
+        var results = await Task.WhenAll(creations.Concat(signIns));
+        Assert.All(results, result => Assert.True(result.Status is 200 or 201, result.Json?.ToJsonString()));
+        var stored = JsonNode.Parse(File.ReadAllText(Path.Combine(api.Runtime, "data", "data.json")))!["projects"]!.AsArray();
+        Assert.Equal(20, stored.Count);
+    }
+
+    [Fact]
     public async Task ImportRefusesMissingProjectAndBadHardware()
     {
         using var api = new ApiSession();
@@ -139,5 +152,10 @@ public class ProjectTests
         var (_, bootstrap) = await restarted.SendAsync("GET", "/api/bootstrap");
         Assert.Equal("教室 Uno", bootstrap!["boardProfiles"]![0]!["label"]!.GetValue<string>());
         Assert.Contains("教室 Uno", File.ReadAllText(boardsFile));
+
+        var halfWritten = File.ReadAllText(dataFile).Substring(0, 200);
+        File.WriteAllText(dataFile, halfWritten);
+        Assert.Throws<InvalidOperationException>(() => new ApiSession(runtime));
+        Assert.Equal(halfWritten, File.ReadAllText(dataFile));
     }
 }
