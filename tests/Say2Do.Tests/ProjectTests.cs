@@ -87,10 +87,9 @@ public class ProjectTests
     {
         using var api = new ApiSession();
         await api.SignInAsync();
-        var creations = Enumerable.Range(1, 20).Select(index => api.SendAsync("POST", "/api/projects", new JsonObject { ["name"] = $"项目 {index}" }));
-        var signIns = Enumerable.Range(1, 10).Select(_ => api.SendAsync("POST", "/api/auth/login", new JsonObject { ["loginId"] = "student01", ["password"] = "pass1234" }));
-        var results = await Task.WhenAll(creations.Concat(signIns));
-        Assert.All(results, result => Assert.True(result.Status is 200 or 201, result.Json?.ToJsonString()));
+        var creations = Task.WhenAll(Enumerable.Range(1, 20).Select(index => api.SendAsync("POST", "/api/projects", new JsonObject { ["name"] = $"项目 {index}" })));
+        await Task.WhenAll(creations, Task.WhenAll(Enumerable.Range(1, 10).Select(_ => api.SignInAsync())));
+        Assert.All(creations.Result, result => Assert.True(result.Status == 201, result.Json?.ToJsonString()));
         var stored = JsonNode.Parse(File.ReadAllText(Path.Combine(api.Runtime, "data", "data.json")))!["projects"]!.AsArray();
         Assert.Equal(20, stored.Count);
     }
