@@ -1,13 +1,7 @@
-using System.Net.Http.Headers;
 using System.Text;
-using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using System.Management;
-using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
 
 namespace MelraBex.WebView2;
 

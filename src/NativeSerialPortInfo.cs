@@ -1,7 +1,3 @@
-using System.IO.Ports;
-using System.Management;
-using System.Text.Json.Nodes;
-
 namespace MelraBex.WebView2;
 
 /// <summary>

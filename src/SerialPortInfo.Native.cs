@@ -1,6 +1,3 @@
-using System.Management;
-using System.Text.Json;
-
 namespace MelraBex.WebView2;
 
 /// <summary>
