@@ -242,14 +242,13 @@ public sealed partial class NativeSerialService : IDisposable
     private static SerialPort CreatePort(string portName, int baudRate)
     {
         baudRate = NormalizeBaudRate(baudRate, 115200);
-        var port = new SerialPort(portName, baudRate)
+        return new SerialPort(portName, baudRate)
         {
             ReadTimeout = 1200,
             WriteTimeout = 1200,
             Encoding = Encoding.UTF8,
             NewLine = "\n"
         };
-        return port;
     }
 
     private static void EnsurePortExists(string portName)

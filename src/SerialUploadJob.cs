@@ -115,7 +115,7 @@ internal sealed class Stk500Uploader
                 // Clears stale or reset-noise bytes so the two reply bytes read next belong to
                 // this attempt.
                 port.DiscardInBuffer();
-                Command(new[] { (byte)0x30, (byte)0x20 }, 260);
+                Command(new byte[] { 0x30, 0x20 }, 260);
                 onLog("bootloader 已连接。");
                 return;
             }
@@ -130,12 +130,12 @@ internal sealed class Stk500Uploader
 
     public void EnterProgrammingMode()
     {
-        Command(new[] { (byte)0x50, (byte)0x20 }, 1200);
+        Command(new byte[] { 0x50, 0x20 }, 1200);
     }
 
     public void LeaveProgrammingMode()
     {
-        Command(new[] { (byte)0x51, (byte)0x20 }, 1200);
+        Command(new byte[] { 0x51, 0x20 }, 1200);
     }
 
     /// <summary>

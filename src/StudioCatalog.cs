@@ -260,7 +260,7 @@ internal static class StudioCatalog
         // An import always gets a new id, the importing owner, "active" status and fresh
         // timestamps. Only content fields are copied, as clones, so the source object stays
         // independent.
-        var imported = new JsonObject
+        return new JsonObject
         {
             ["id"] = Guid.NewGuid().ToString(),
             ["ownerId"] = owner["id"]!.GetValue<string>(),
@@ -277,7 +277,6 @@ internal static class StudioCatalog
             ["createdAt"] = now,
             ["updatedAt"] = now
         };
-        return imported;
     }
 
     public static JsonObject ApplyGeneration(
