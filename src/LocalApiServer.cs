@@ -463,8 +463,8 @@ public sealed class LocalApiServer : IDisposable
     private async Task CreateProjectAsync(HttpListenerContext context, JsonObject actor)
     {
         var body = await ReadJsonAsync(context);
-        // The user's existing project count is passed in, presumably so the default project can be
-        // numbered. A supplied non-blank name replaces the default after trimming.
+        // The user's existing project count is passed in so the default name carries the next
+        // number. A supplied non-blank name replaces the default after trimming.
         var project = StudioCatalog.CreateDefaultProject(actor, store.ListProjects(actor).Count);
         var name = body?["name"]?.GetValue<string>();
         if (!string.IsNullOrWhiteSpace(name))
