@@ -89,7 +89,7 @@ public class ProjectTests
         await api.SignInAsync();
         var creations = Task.WhenAll(Enumerable.Range(1, 20).Select(index => api.SendAsync("POST", "/api/projects", new JsonObject { ["name"] = $"项目 {index}" })));
         await Task.WhenAll(creations, Task.WhenAll(Enumerable.Range(1, 10).Select(_ => api.SignInAsync())));
-        Assert.All(creations.Result, result => Assert.True(result.Status == 201, result.Json?.ToJsonString()));
+        Assert.All(await creations, result => Assert.True(result.Status == 201, result.Json?.ToJsonString()));
         var stored = JsonNode.Parse(File.ReadAllText(Path.Combine(api.Runtime, "data", "data.json")))!["projects"]!.AsArray();
         Assert.Equal(20, stored.Count);
     }
