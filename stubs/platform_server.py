@@ -46,6 +46,11 @@ def build_code(user_message):
 
 
 class Handler(BaseHTTPRequestHandler):
+    def end_headers(self):
+        # Mono's HttpClient otherwise keeps an HTTP/1.0 connection for reuse after this server has closed it.
+        self.send_header("Connection", "close")
+        super().end_headers()
+
     def send_json(self, status, payload):
         body = json.dumps(payload, ensure_ascii=False).encode("utf-8")
         self.send_response(status)
